@@ -352,7 +352,7 @@ class TrexGrabHelper
                 if (trexAI.IsOwner)
                 {
                     trexAI.transform.rotation =
-                        Quaternion.RotateTowards(rotateFrom, rotateTo, 60 * Time.deltaTime);
+                        Quaternion.RotateTowards(trexAI.transform.rotation, rotateTo, 60 * Time.deltaTime);
                 }
             }
         } finally
