@@ -17,8 +17,11 @@ namespace JPOGTrex.Example {
         private static readonly string[] AttackTriggers = { "attackEnemyHigh", "attackEnemyLow" };
         private static readonly int GroundMask = LayerMask.GetMask("Terrain", "Room");
 
-        private readonly Dictionary<Transform, Vector3> velocities = new Dictionary<Transform, Vector3>();
+        // Players and enemies walk at their velocity while alive.
+        private readonly List<(Transform body, Vector3 velocity, Func<bool> alive)> walkers =
+            new List<(Transform, Vector3, Func<bool>)>();
         private readonly List<GameObject> nodes = new List<GameObject>();
+        private bool outside;
         private float biteContactAt = -1f;
 
         public JPOGTrexAI Trex { get; private set; } = null!;
@@ -36,14 +39,13 @@ namespace JPOGTrex.Example {
             TimeOfDay.Instance = new TimeOfDay();
 
             var scene = new TrexScene();
-            bool outside = false;
             int lineNumber = 0;
             foreach (string line in lines) {
                 lineNumber++;
                 string[] words = line.Split('#')[0].Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 0) continue;
                 try {
-                    scene.Add(words, ref outside);
+                    scene.Add(words);
                 } catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException) {
                     throw new FormatException($"scenario line {lineNumber}: {line.Trim()}");
                 }
@@ -55,11 +57,11 @@ namespace JPOGTrex.Example {
             StartOfRound.Instance.allPlayerScripts = scene.Players.ToArray();
             GameNetworkManager.Instance.localPlayerController = scene.Players[0];
             scene.Trex.allAINodes = scene.nodes.ToArray();
-            scene.Trex.isOutside = outside;
+            scene.Trex.isOutside = scene.outside;
             return scene;
         }
 
-        private void Add(string[] words, ref bool outside) {
+        private void Add(string[] words) {
             switch (words[0]) {
                 case "seconds": Seconds = Number(words, 1); break;
                 case "seed": StartOfRound.Instance.randomMapSeed = int.Parse(words[1], CultureInfo.InvariantCulture); break;
@@ -78,10 +80,8 @@ namespace JPOGTrex.Example {
 
         // One frame: the players and enemies walk, the engine runs the frame, then collisions and bite contacts.
         public void Step() {
-            foreach (KeyValuePair<Transform, Vector3> walker in velocities) {
-                bool alive = walker.Key.GetComponent<PlayerControllerB>() is PlayerControllerB player
-                    ? !player.isPlayerDead : !walker.Key.GetComponent<EnemyAI>()!.isEnemyDead;
-                if (alive) walker.Key.position += walker.Value * FrameTime;
+            foreach ((Transform body, Vector3 velocity, Func<bool> alive) in walkers) {
+                if (alive()) body.position += velocity * FrameTime;
             }
             EngineLoop.Step(FrameTime);
 
@@ -148,7 +148,7 @@ namespace JPOGTrex.Example {
             player.isInHangarShipRoom = inShip;
             player.gameplayCamera = Child(body.transform, "Camera", new Vector3(0f, 1.6f, 0f)).gameObject.AddComponent<Camera>();
             Players.Add(player);
-            velocities[body.transform] = velocity;
+            walkers.Add((body.transform, velocity, () => !player.isPlayerDead));
         }
 
         private void AddEnemy(string name, Vector3 position, Vector3 velocity, NavSizeLimit size, int hp) {
@@ -159,7 +159,7 @@ namespace JPOGTrex.Example {
             enemy.enemyType = new EnemyType { enemyName = name, SizeLimit = size };
             enemy.enemyHP = hp;
             Enemies.Add(enemy);
-            velocities[body.transform] = velocity;
+            walkers.Add((body.transform, velocity, () => !enemy.isEnemyDead));
         }
 
         // The blank placeholder of the Trex prefab: agent, animator, AI, the child transforms it uses and a
@@ -192,9 +192,9 @@ namespace JPOGTrex.Example {
                 new Vector3(0f, 3f, 0f));
             foreach ((string side, float x) in new[] { ("L", -0.6f), ("R", 0.6f) }) {
                 Transform calf = Child(Child(hips, $"D_Thigh.{side}", new Vector3(x, 0f, 0f)), $"D_Calf.{side}",
-                    new Vector3(0f, -1.4f, 0.4f));
-                Transform foot = Child(Child(calf, $"D_HorseLink.{side}", new Vector3(0f, -1.2f, -0.5f)), $"D_Foot.{side}",
-                    new Vector3(0f, -0.3f, 0f));
+                    new Vector3(0f, -1.2f, 1.1f));
+                Transform foot = Child(Child(calf, $"D_HorseLink.{side}", new Vector3(0f, -1.3f, -1.1f)), $"D_Foot.{side}",
+                    new Vector3(0f, -0.4f, 0f));
                 Child(foot, $"D_Toe0.{side}", new Vector3(0f, -0.1f, 0.5f));
             }
             return trex;

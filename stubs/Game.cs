@@ -175,7 +175,7 @@ namespace GameNetcodeStuff {
         public bool isPlayerDead;
         public bool isInHangarShipRoom;
         public bool performingEmote;
-        public float timeSincePlayerMoving;
+        public float timeSincePlayerMoving = 100f;
         public Camera gameplayCamera = null!;
         public DeadBodyInfo? deadBody;
         public EnemyAI? inAnimationWithEnemy;

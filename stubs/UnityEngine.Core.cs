@@ -164,6 +164,7 @@ namespace UnityEngine {
         }
     }
 
+    // Every clock follows the stepped game time.
     public static class Time {
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
