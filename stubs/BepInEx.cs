@@ -16,25 +16,18 @@ namespace BepInEx {
         public BepInPlugin(string GUID, string Name, string Version) {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        // The loader would load the dependency first; the stand-in has nothing else to load.
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour {
