@@ -53,7 +53,7 @@ namespace JPOGTrex.Tests {
             // The player climbs out of reach as it flees: its last known position is high above the ground.
             var scene = Scenes.Load("player 0 0 12  0 8 40");
             Assert.True(scene.RunUntil(() => scene.Trex.Targeting.IsMovingTowardsLastKnownPosition, 3f));
-            scene.RunUntil(() => false, 19.5f);
+            scene.RunFor(19.5f);
             Assert.Equal(State.ChasingTarget, scene.Trex.CurrentState);
             Assert.True(scene.RunUntil(() => scene.Trex.CurrentState == State.RoamingBase, 1f));
         }

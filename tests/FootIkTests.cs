@@ -25,7 +25,7 @@ namespace JPOGTrex.Tests {
             var probe = new GameObject("probe").AddComponent<ToeProbe>();
             probe.toe = scene.Trex.transform.Find("TRex/Scene_Root/D/D_Thigh.L/D_Calf.L/D_HorseLink.L/D_Foot.L/D_Toe0.L")!;
 
-            scene.RunUntil(() => false, 1f);
+            scene.RunFor(1f);
             Assert.Equal(toeHeight, scene.ToeHeight("L", out float leftGround) + leftGround, 2);
             Assert.Equal(0f, scene.ToeHeight("R", out float rightGround) + rightGround, 2);
             Assert.Equal(0f, probe.heightInUpdate, 3);

@@ -26,7 +26,7 @@ namespace JPOGTrex.Tests {
             Assert.Null(player.inAnimationWithEnemy);
 
             Assert.True(player.isPlayerDead);
-            scene.RunUntil(() => false, 2.5f);
+            scene.RunFor(2.5f);
             Assert.Equal(60f, Vector3.Angle(Vector3.forward, scene.Trex.transform.forward), 1);
             Assert.True(scene.Trex.transform.forward.x > 0f);
         }

@@ -36,9 +36,9 @@ namespace JPOGTrex.Tests {
             scene.Step();
             Assert.Equal(new Vector3(0f, 0f, 80f), scene.Trex.destination);
 
-            scene.RunUntil(() => false, seconds - 1.2f);
+            scene.RunFor(seconds - 1.2f);
             Assert.Equal(new Vector3(0f, 0f, 80f), scene.Trex.destination);
-            scene.RunUntil(() => false, 1.2f);
+            scene.RunFor(1.2f);
             Assert.Equal(new Vector3(0f, 0f, -60f), scene.Trex.destination);
         }
     }

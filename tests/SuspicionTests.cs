@@ -6,7 +6,7 @@ namespace JPOGTrex.Tests {
         [Fact]
         public void APlayerSeenMovingRaisesSuspicionUntilTheTrexGivesChase() {
             var scene = Scenes.Load("player -10 0 30  1 0 0");
-            scene.RunUntil(() => false, 1f);
+            scene.RunFor(1f);
             // Ten a sighting, a sighting each 0.2 s AI interval.
             Assert.InRange(scene.Trex.Suspicion.SuspicionLevel, 40f, 60f);
             Assert.Equal(State.RoamingBase, scene.Trex.CurrentState);
@@ -27,7 +27,7 @@ namespace JPOGTrex.Tests {
         [InlineData(true, "player -5 0 35  1 0 0", "weather Foggy")]       // indoors
         public void OnlyAMovingPlayerInSightRaisesSuspicion(bool raised, params string[] lines) {
             var scene = Scenes.Load(lines);
-            scene.RunUntil(() => false, 1f);
+            scene.RunFor(1f);
             Assert.Equal(raised, scene.Trex.Suspicion.SuspicionLevel > 0f);
         }
 
@@ -36,9 +36,9 @@ namespace JPOGTrex.Tests {
             var scene = Scenes.Load("player 0 0 500  0 0 0");
             scene.Step();
             scene.Trex.Suspicion.SetPercent(12f);
-            scene.RunUntil(() => false, 2.3f);
+            scene.RunFor(2.3f);
             Assert.Equal(2f, scene.Trex.Suspicion.SuspicionLevel);
-            scene.RunUntil(() => false, 1f);
+            scene.RunFor(1f);
             Assert.Equal(0f, scene.Trex.Suspicion.SuspicionLevel);
         }
     }

@@ -11,7 +11,7 @@ namespace JPOGTrex.Tests {
         [InlineData(false, "player 0 8 10  0 0 0")]      // up on a ledge it cannot path to
         public void AReachablePlayerCloseByBecomesTheTargetAtOnce(bool noticed, string player) {
             var scene = Scenes.Load(player);
-            scene.RunUntil(() => false, 0.3f);
+            scene.RunFor(0.3f);
             Assert.Equal(noticed, scene.Trex.CurrentState != State.RoamingBase);
             Assert.Equal(noticed, scene.Trex.targetPlayer == scene.Players[0]);
         }
