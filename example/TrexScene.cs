@@ -16,6 +16,7 @@ namespace JPOGTrex.Example {
         public const float BiteContactDelay = 0.4f;
         private static readonly string[] AttackTriggers = { "attackEnemyHigh", "attackEnemyLow" };
         private static readonly int GroundMask = LayerMask.GetMask("Terrain", "Room");
+        private static readonly int EnemiesMask = LayerMask.GetMask("Enemies");
 
         // Players and enemies walk at their velocity while alive.
         private readonly List<(Transform body, Vector3 velocity, Func<bool> alive)> walkers =
@@ -87,7 +88,7 @@ namespace JPOGTrex.Example {
 
             foreach (EnemyAI enemy in Enemies.Where(e => !e.isEnemyDead)) {
                 Collider body = enemy.GetComponent<Collider>()!;
-                if (Physics.OverlapSphere(enemy.transform.position + Vector3.up, 1f, LayerMask.GetMask("Enemies"))
+                if (Physics.OverlapSphere(enemy.transform.position + Vector3.up, 1f, EnemiesMask)
                     .Any(c => c.transform.root == Trex.transform)) {
                     Trex.OnCollideWithEnemy(body, enemy);
                 }

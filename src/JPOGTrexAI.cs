@@ -31,7 +31,7 @@ namespace JPOGTrex {
 
         private TrexFootIk? footIk;
         private float roamingSpeed;
-        private float timeSinceHittingPlayer;
+        private float timeOfLastHit;
         private bool shookBody;
         private Quaternion lastRotation;
 
@@ -67,7 +67,6 @@ namespace JPOGTrex {
 
         public override void Update() {
             base.Update();
-            timeSinceHittingPlayer += Time.deltaTime;
             Targeting.Tick(Time.deltaTime);
             if (CurrentState == State.RoamingBase) {
                 Suspicion.TickLocalSightCheck(Time.deltaTime);
@@ -206,7 +205,7 @@ namespace JPOGTrex {
         }
 
         internal void ResetHitTimer() {
-            timeSinceHittingPlayer = 0f;
+            timeOfLastHit = Time.time;
         }
 
         public override void OnCollideWithEnemy(Collider other, EnemyAI? collidedEnemy = null) {
