@@ -34,7 +34,7 @@ class TrexGrabHelper
     private const int HeadBurstDeathAnimation = 1;
     private const int SlicedInHalfDeathAnimation = 7;
 
-    private const int PlayerLayer = 8;
+    private const int PlayerLayerMask = 8;
 
     private readonly double slicedInHalfChance = 0.15;
     private readonly double headBurstChance = 0.05;
@@ -178,7 +178,7 @@ class TrexGrabHelper
     {
         GetMouthSphere(out Vector3 mouthCenter, out float mouthRadius);
 
-        Collider[] hitColliders = Physics.OverlapSphere(mouthCenter, mouthRadius, PlayerLayer);
+        Collider[] hitColliders = Physics.OverlapSphere(mouthCenter, mouthRadius, PlayerLayerMask);
         bool hittingSomeone = CheckBiteZone(hitColliders);
 
         // A hit is only reported through the server RPC; hitConnect itself is set by
@@ -212,15 +212,15 @@ class TrexGrabHelper
 
         foreach (Collider collider in hitColliders)
         {
-            PlayerControllerB playerControllerB =
+            PlayerControllerB player =
                 trexAI.MeetsStandardPlayerCollisionConditions(collider, inKillAnimation: false);
 
-            if (playerControllerB == null || playerControllerB.isInHangarShipRoom)
+            if (player == null || player.isInHangarShipRoom)
             {
                 continue;
             }
 
-            int playerId = (int)playerControllerB.playerClientId;
+            int playerId = (int)player.playerClientId;
             // Skips players already hit during this grab check window.
             if (hitPlayerIds.Contains(playerId))
             {
@@ -247,13 +247,13 @@ class TrexGrabHelper
 
         // mouth distance
         GetMouthSphere(out Vector3 mouthCenter, out _);
-        Vector3 distance = playerPosition - mouthCenter;
+        Vector3 distanceFromMouth = playerPosition - mouthCenter;
 
         // horizontal distance
         distanceFromCenter.y = 0;
-        distance.y = 0;
+        distanceFromMouth.y = 0;
 
-        return $"distance from center = [{distanceFromCenter.magnitude:0.0}] from mouth = [{distance.magnitude:0.0}]";
+        return $"distance from center = [{distanceFromCenter.magnitude:0.0}] from mouth = [{distanceFromMouth.magnitude:0.0}]";
     }
 
     IEnumerator BeginGrab()
