@@ -154,8 +154,7 @@ class TrexGrabHelper
     {
         // HashSet.Add returns false for a duplicate, so only the first caller per player gets
         // true. The entry is removed in KillPlayer's finally, on the server only.
-        bool ok = playersBeingKilled.Add(playerId);
-        return ok;
+        return playersBeingKilled.Add(playerId);
     }
 
     public int ChooseDeathAnimation()
@@ -343,7 +342,6 @@ class TrexGrabHelper
                 ),
                 0
             ));
-            Quaternion rotateFrom = trexAI.transform.rotation;
 
             while (Time.timeSinceLevelLoad - startTime < 2.0f)
             {
