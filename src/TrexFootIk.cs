@@ -212,7 +212,7 @@ namespace JPOGTrex {
                 float radial = Mathf.Sqrt(Mathf.Max(0f, thighLength * thighLength - axial * axial));
                 // The knee bends toward the side it already lies on, keeping the animated bend
                 // direction.
-                Vector3 knuck = hip + axis * axial + awayFromKnee * radial;
+                Vector3 kneeTarget = hip + axis * axial + awayFromKnee * radial;
                 Vector3 desired = hip + axis * length;
 
                 // Solve records the current local rotations as the animated pose, so it must run
@@ -224,7 +224,7 @@ namespace JPOGTrex {
 
                 // The thigh turns first, and the calf is then measured from its moved position.
                 // Reversing the order aims the calf from a stale knee.
-                thigh.rotation = Quaternion.FromToRotation(bone, knuck - hip) * thigh.rotation;
+                thigh.rotation = Quaternion.FromToRotation(bone, kneeTarget - hip) * thigh.rotation;
                 calf.rotation = Quaternion.FromToRotation(foot.position - calf.position,
                     desired - calf.position) * calf.rotation;
                 foot.rotation = footRotation;
