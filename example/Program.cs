@@ -18,9 +18,8 @@ try {
     return 1;
 }
 
-int framesPerSecond = (int)Math.Round(1f / TrexScene.FrameTime);
-for (int frame = 1; frame * TrexScene.FrameTime <= scene.Seconds + 1e-3f; frame++) {
-    scene.Step();
-    if (frame % framesPerSecond == 0) Console.WriteLine(scene.Status());
+for (int second = 1; second <= scene.Seconds + 1e-3f; second++) {
+    scene.RunFor(1f);
+    Console.WriteLine(scene.Status());
 }
 return 0;
